@@ -743,6 +743,8 @@ namespace IXVEVO.PrinterHealthMonitor
                 psdr = new Hp.PrintScanDoctor.PrintScanDoctor();
                 psdr.Initialize(optInInfo.OptInChoice, optInInfo.AppDeployedUuid, DefaultTelemetrySendingFrequency, null);
             }
+            if (optInInfo.Status == Windows.ApplicationModel.AppService.AppServiceConnectionStatus.AppNotInstalled.ToString())
+                ClenupMonitorTask();
             LoggerUtil.LogExit();
         }
         /// <summary>
