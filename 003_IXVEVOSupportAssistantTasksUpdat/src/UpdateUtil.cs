@@ -534,7 +534,9 @@ namespace IXVEVO.SupportAssistant.Tasks.Updates
             // Update cache.
             string cacheKey = string.IsNullOrEmpty(serialNumber) ? "all" : serialNumber;
             // Stored under the same key checked at the top, so repeated calls with the same
-            // argument return this list until something resets the cache.
+            // argument return this list until something resets the cache. The postponed rule
+            // above may have reset it while the list was built.
+            _cache ??= new Dictionary<string, List<UpdateItem>>();
             if (_cache.ContainsKey(cacheKey))
             {
                 _cache[cacheKey] = tempUpdates;
@@ -1033,6 +1035,8 @@ namespace IXVEVO.SupportAssistant.Tasks.Updates
                     UpdateItem update2 = new UpdateItem();
                     update2.Title = update.Title;
                     update2.SerialNumber = update.SerialNumber;
+                    update2.Type = update.Type;
+                    update2.PCSerialNumber = update.PCSerialNumber;
                     update2.Severity = update.Severity;
                     update2.AdditionalInfo = update.AdditionalInfo;
                     update2.DetectedDate = update.DetectedDate;
