@@ -93,14 +93,24 @@ namespace PrinterStub
             return File.Exists(path) ? path : null;
         }
 
+        private static readonly object certificateLock = new object();
+
         private static X509Certificate2 LoadCertificate()
         {
             var pfx = Path.Combine(Path.GetTempPath(), "ixvevo-printer-stub.pfx");
-            if (!File.Exists(pfx))
+            lock (certificateLock)
             {
-                var pem = Path.Combine(Path.GetTempPath(), "ixvevo-printer-stub.pem");
-                OpenSsl($"req -x509 -newkey rsa:2048 -nodes -keyout \"{pem}\" -out \"{pem}.crt\" -subj /CN=127.0.0.1 -days 3650");
-                OpenSsl($"pkcs12 -export -out \"{pfx}\" -inkey \"{pem}\" -in \"{pem}.crt\" -passout pass:stub -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
+                if (!File.Exists(pfx))
+                {
+                    // Made under a name of its own and then moved, so servers starting together
+                    // never read a half-written file.
+                    var work = Path.Combine(Path.GetTempPath(), "ixvevo-printer-stub-" + Guid.NewGuid().ToString("N"));
+                    OpenSsl($"req -x509 -newkey rsa:2048 -nodes -keyout \"{work}.pem\" -out \"{work}.crt\" -subj /CN=127.0.0.1 -days 3650");
+                    OpenSsl($"pkcs12 -export -out \"{work}.pfx\" -inkey \"{work}.pem\" -in \"{work}.crt\" -passout pass:stub -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
+                    try { File.Move(work + ".pfx", pfx); }
+                    catch (IOException) { }
+                    foreach (var leftover in new[] { ".pem", ".crt", ".pfx" }) File.Delete(work + leftover);
+                }
             }
             return new X509Certificate2(pfx, "stub");
         }

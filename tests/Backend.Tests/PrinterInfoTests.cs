@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using Ixvevo.DataCollection;
 using PrinterStub;
@@ -34,49 +35,48 @@ namespace Backend.Tests
             Assert.True(info.GetIsConnectedToGuestNetwork());
         }
 
-        [Fact]
-        public void WithoutCdm_FallsBackToLedmAndItsFormats()
+        /// <summary>Serves a copy of the printer files, changed by edit, while check runs.</summary>
+        private static void WithEditedPrinter(Action<string> edit, Action<PrinterInfo> check)
         {
             var folder = Repo.NewTempFolder();
             Repo.CopyFolder(Repo.PrinterFolder, folder);
-            Directory.Delete(Path.Combine(folder, "cdm"), true);
-            var ledmOnly = new PrinterServer(folder, 0);
-            ledmOnly.Start();
-            try
-            {
-                var info = new PrinterInfo(ledmOnly.Address);
-
-                Assert.Equal("IXV2301B", info.GetFirmwareVersion());
-                Assert.Equal("a1:b2:c3:d4:e5:f6", info.GetBSSID());
-                Assert.Equal("both", info.GetFrequencyBand());
-                Assert.Equal(-52, info.GetSignalStrength());
-            }
-            finally
-            {
-                ledmOnly.Stop();
-            }
-        }
-
-        [Fact]
-        public void UnsupportedResource_IsNotReadAndLeavesItsDefault()
-        {
-            var folder = Repo.NewTempFolder();
-            Repo.CopyFolder(Repo.PrinterFolder, folder);
-            var tree = Path.Combine(folder, "DevMgmt", "DiscoveryTree.xml");
-            File.WriteAllText(tree, File.ReadAllText(tree).Replace("/DevMgmt/ProductConfigDyn.xml", "/DevMgmt/Other.xml"));
+            edit(folder);
             var server = new PrinterServer(folder, 0);
             server.Start();
             try
             {
-                var info = new PrinterInfo(server.Address);
-
-                Assert.Equal("", info.GetSerialNumber());
-                Assert.Equal("unknown", info.GetConnectionState());
+                check(new PrinterInfo(server.Address));
             }
             finally
             {
                 server.Stop();
             }
+        }
+
+        [Fact]
+        public void WithoutCdm_FallsBackToLedmAndItsFormats()
+        {
+            WithEditedPrinter(folder => Directory.Delete(Path.Combine(folder, "cdm"), true), info =>
+            {
+                Assert.Equal("IXV2301B", info.GetFirmwareVersion());
+                Assert.Equal("a1:b2:c3:d4:e5:f6", info.GetBSSID());
+                Assert.Equal("both", info.GetFrequencyBand());
+                Assert.Equal(-52, info.GetSignalStrength());
+            });
+        }
+
+        [Fact]
+        public void UnsupportedResource_IsNotReadAndLeavesItsDefault()
+        {
+            WithEditedPrinter(folder =>
+            {
+                var tree = Path.Combine(folder, "DevMgmt", "DiscoveryTree.xml");
+                File.WriteAllText(tree, File.ReadAllText(tree).Replace("/DevMgmt/ProductConfigDyn.xml", "/DevMgmt/Other.xml"));
+            }, info =>
+            {
+                Assert.Equal("", info.GetSerialNumber());
+                Assert.Equal("unknown", info.GetConnectionState());
+            });
         }
 
         [Fact]

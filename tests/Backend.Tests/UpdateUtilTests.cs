@@ -54,7 +54,10 @@ namespace Backend.Tests
                 { 'SoftwareId': 'sp-bios', 'Title': 'System BIOS', 'Version': '1.24.0', 'Severity': 'Critical' },
                 { 'SoftwareId': 'sp-audio', 'Title': 'Audio driver', 'Version': '6.0.0', 'Severity': 'Optional' },
                 { 'SoftwareId': 'fw-printer', 'Title': 'Printer firmware', 'Version': '2412.1', 'Severity': 'Recommended', 'AssociatedDevice': 'CN12345678' },
-                { 'SoftwareId': 'fw-gone', 'Title': 'Detached printer', 'Version': '1.0', 'AssociatedDevice': 'XX0000' } ]")
+                { 'SoftwareId': 'fw-gone', 'Title': 'Detached printer', 'Version': '1.0', 'AssociatedDevice': 'XX0000' },
+                { 'SoftwareId': 'sp-camera', 'Title': 'Camera driver', 'Version': '2.1', 'StatusHistory': [
+                    { 'Result': 0, 'ChangeDate': '" + DateTime.UtcNow.AddDays(-3).ToString("o") + @"' },
+                    { 'Result': 15, 'ChangeDate': '" + DateTime.UtcNow.AddDays(-1).ToString("o") + @"' } ] } ]")
         }.ToString());
 
         private static List<UpdateItem> Items(string json) => JsonConvert.DeserializeObject<List<UpdateItem>>(json);
@@ -68,7 +71,7 @@ namespace Backend.Tests
         {
             var updates = Items(Launch());
 
-            Assert.Equal(new[] { "sp-bios" }, updates.Select(u => u.SoftwareId));
+            Assert.Equal(new[] { "sp-bios", "sp-camera" }, updates.Select(u => u.SoftwareId));
             Assert.Equal(Host, updates[0].PCSerialNumber);
             Assert.Equal(0, Setting(LocalSettingKeys.HPSF_UpdateProcess));
             Assert.StartsWith(DateTime.Now.ToString("yyyy-MM-dd"), UpdateUtil.GetLastUpdateCheckDate(Host).AsTask().Result);
@@ -111,7 +114,7 @@ namespace Backend.Tests
 
             var updates = Items(UpdateUtil.GetUpdatesAsync().AsTask().Result);
 
-            Assert.Equal(new[] { "sp-bios", "fw-printer" }, updates.Select(u => u.SoftwareId));
+            Assert.Equal(new[] { "sp-bios", "fw-printer", "sp-camera" }, updates.Select(u => u.SoftwareId));
             Assert.Equal(UpdateType.Printer, updates[1].Type);
             Assert.Equal((int)UpdateSeverity.Critical, LocalSettings.GetSetting("Updates_" + Host, null, TaskbarAlertService.Container));
             Assert.Equal((int)UpdateSeverity.Recommended, LocalSettings.GetSetting("Updates_" + Printer, null, TaskbarAlertService.Container));
