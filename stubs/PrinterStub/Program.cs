@@ -1,3 +1,4 @@
+// STAND-IN for the printer (a device): starts the HTTPS server of PrinterServer.cs; see README.md.
 using System;
 using System.Threading;
 

@@ -159,6 +159,18 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void CheckDates_ComeFromTheSettingsInLocalTimeAndOldOnesCountAsUnset()
+        {
+            var next = new DateTime(2030, 5, 6, 7, 8, 9, DateTimeKind.Utc);
+            LocalSettings.SaveSetting("NextScanDateUTC", next.ToString("o"), "UserPreferences");
+            LocalSettings.SaveSetting("LastScanDateUTC", DateTime.UtcNow.AddYears(-11).ToString("o"), "UserPreferences");
+
+            Assert.Equal(next.ToLocalTime().ToString("s"), UpdateUtil.GetNextUpdateCheckDate(Host).AsTask().Result);
+            Assert.Equal("", UpdateUtil.GetLastUpdateCheckDate(Host).AsTask().Result);
+            Assert.False(UpdateUtil.IsRemoteUpdateCard(Host).AsTask().Result);
+        }
+
+        [Fact]
         public void IsUpdateSettingNeededDuringLaunch_OnlyForAnEmptyInstallValueWithoutUpdtopt()
         {
             var registry = new RegistryStorage(RegKeyPaths.HPHC_HKLM);
