@@ -15,16 +15,7 @@ namespace Windows.ApplicationModel.AppService
     public enum AppServiceConnectionStatus
     {
         Success,
-        AppNotInstalled,
-        AppUnavailable,
-        AppServiceUnavailable,
-        Unknown
-    }
-
-    public enum AppServiceResponseStatus
-    {
-        Success,
-        Failure
+        AppNotInstalled
     }
 
     public sealed class AppServiceClosedEventArgs
@@ -38,7 +29,6 @@ namespace Windows.ApplicationModel.AppService
     public sealed class AppServiceResponse
     {
         public ValueSet Message { get; internal set; }
-        public AppServiceResponseStatus Status { get; internal set; }
     }
 
     public sealed class AppServiceConnection
@@ -65,8 +55,7 @@ namespace Windows.ApplicationModel.AppService
             {
                 reply["Result"] = optIn;
             }
-            var response = new AppServiceResponse { Message = reply, Status = optIn != null ? AppServiceResponseStatus.Success : AppServiceResponseStatus.Failure };
-            return Task.FromResult(response).AsAsyncOperation();
+            return Task.FromResult(new AppServiceResponse { Message = reply }).AsAsyncOperation();
         }
     }
 }

@@ -10,8 +10,7 @@ namespace Windows.System.Threading
     public enum WorkItemPriority
     {
         Low = -1,
-        Normal = 0,
-        High = 1
+        Normal = 0
     }
 
     public delegate void WorkItemHandler(IAsyncAction operation);
