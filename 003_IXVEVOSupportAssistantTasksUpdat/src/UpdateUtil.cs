@@ -638,10 +638,10 @@ namespace IXVEVO.SupportAssistant.Tasks.Updates
                     width = size.Width.ToString();
 
                     var bound = CoreWindow.GetForCurrentThread().Bounds;
-                    top = Math.Ceiling(bound.X).ToString();
+                    top = Math.Ceiling(bound.Y).ToString();
 
                     bound = CoreWindow.GetForCurrentThread().Bounds;
-                    left = Math.Ceiling(bound.Y).ToString();
+                    left = Math.Ceiling(bound.X).ToString();
                 }
                 catch
                 {
@@ -1115,17 +1115,17 @@ namespace IXVEVO.SupportAssistant.Tasks.Updates
                 if (!list2.Exists(o => o.Status == UpdateStatus.Deleted || o.Status == UpdateStatus.Failed || o.Status == UpdateStatus.Completed || o.Status == UpdateStatus.Cancelled || o.Status == UpdateStatus.Skipped || o.Status == UpdateStatus.Unknown))
                 {
                     // Runs only when no entry has a final status (Deleted, Failed, Completed,
-                    // Cancelled, Skipped or Unknown). Each postponed entry whose change date is
-                    // not later than UtcNow goes back to NewDetected and loses its viewed mark, so
-                    // it alerts again.
+                    // Cancelled, Skipped or Unknown). Each postponed entry whose change date, stored
+                    // in local time, is not later than the local time now goes back to NewDetected
+                    // and loses its viewed mark, so it alerts again.
                     foreach (var up in list2)
                     {
                         if (up.Status == UpdateStatus.Postponed && DateTime.TryParse(up.StatusChangeDate, out DateTime postponeDate))
                         {
                             if (DebugLog.IsDebug) DebugLog.DebugMessage("Postpone update");
-                            if (DebugLog.IsDebug) DebugLog.DebugMessage($"DateTime.UtcNow={DateTime.UtcNow}");
+                            if (DebugLog.IsDebug) DebugLog.DebugMessage($"DateTime.Now={DateTime.Now}");
                             if (DebugLog.IsDebug) DebugLog.DebugMessage($"postponeDate={postponeDate}");
-                            if (DateTime.UtcNow >= postponeDate)
+                            if (DateTime.Now >= postponeDate)
                             {
                                 up.Status = UpdateStatus.NewDetected;
                                 SaveViewStatus(up.SerialNumber, up.SoftwareId, false);

@@ -196,6 +196,6 @@ namespace Hp.PrintScanDoctor
         }
 
         private static string ValueOf(XElement document, string localName) =>
-            document.Descendants().FirstOrDefault(e => e.Name.LocalName == localName)?.Value.Trim() ?? "";
+            document.Descendants().FirstOrDefault(e => e.Name.LocalName == localName)?.Value.Trim();
     }
 }

@@ -31,7 +31,7 @@ namespace Windows.ApplicationModel.AppService
         public ValueSet Message { get; internal set; }
     }
 
-    public sealed class AppServiceConnection
+    public sealed class AppServiceConnection : IDisposable
     {
         private const string OptInSetting = "CompanionAppOptIn";
 
@@ -56,6 +56,11 @@ namespace Windows.ApplicationModel.AppService
                 reply["Result"] = optIn;
             }
             return Task.FromResult(new AppServiceResponse { Message = reply }).AsAsyncOperation();
+        }
+
+        /// <summary>The stand-in holds no open channel, so there is nothing to release.</summary>
+        public void Dispose()
+        {
         }
     }
 }

@@ -54,7 +54,7 @@ namespace IXVEVO.PrinterHealthMonitor
         private HpSmartTelemetryInfoResponse GetOptInFromHpSmart()
         {
             LoggerUtil.LogEntry();
-            HpSmartTelemetryInfoResponse response = null;
+            HpSmartTelemetryInfoResponse response = new HpSmartTelemetryInfoResponse() { OptInChoice = false, Status = PrintHealthMonitorConstants.Failure, AppDeployedUuid = "" };
             try
             {
                 System.Threading.Tasks.Task<HpSmartTelemetryInfoResponse> result = System.Threading.Tasks.Task.Run(async () => {
@@ -415,7 +415,7 @@ namespace IXVEVO.PrinterHealthMonitor
             }
             catch (Exception ex)
             {
-                DiagnosticsOutputBuffer = "Exception occured in RunAllTests.." + ex.Message;
+                DiagnosticsOutputBuffer += "Exception occured in RunAllTests.." + ex.Message;
                 LoggerUtil.LogException(ex);
             }
             WriteDiagonasticData();
@@ -604,7 +604,7 @@ namespace IXVEVO.PrinterHealthMonitor
             {
                 foreach (HPDevice printer in onlinePrinters ?? Enumerable.Empty<HPDevice>())
                 {
-                    if (targetPrinterUuid.ToLower().Equals(printer.UUId.ToLower()))
+                    if (targetPrinterUuid.ToLower().Equals(printer.UUId?.ToLower()))
                     {
                         LoggerUtil.LogInfo("Found UUId match for targetPrinterUuid. Online printer: [" + printer.ModelName + "][" + printer.IpAddress + "][" + printer.UUId + "]");
                         onlinePrinterIpAddress = printer.IpAddress;
@@ -1027,8 +1027,8 @@ namespace IXVEVO.PrinterHealthMonitor
                                                     {
                                                         if (subkey == null)
                                                         {
-                                                            RegistryKey registryKey = baseKey.CreateSubKey(keyPath, true);
-                                                            registryKey.SetValue("MonitorServiceUserConsent", userConsent);
+                                                            using (RegistryKey registryKey = baseKey.CreateSubKey(keyPath, true))
+                                                                registryKey.SetValue("MonitorServiceUserConsent", userConsent);
                                                             LoggerUtil.LogInfo("\tMonitorServiceUserConsent = " + userConsent);
                                                             baseKey.Close();
                                                         }

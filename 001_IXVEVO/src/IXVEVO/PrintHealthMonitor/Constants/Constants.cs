@@ -35,7 +35,7 @@ namespace Ixvevo.PrintHealthMonitor.Constants
                                               "set /a F += 1\n" +
                                               "if %F% LSS  200 TIMEOUT /T 1\n" +
                                               "if %F% LSS  200  GOTO loop\n" +
-                                              "rd /s /q %0";
+                                              "del %0";
 
         /// <summary>
         /// Name of the environment variable read to switch file logging on.

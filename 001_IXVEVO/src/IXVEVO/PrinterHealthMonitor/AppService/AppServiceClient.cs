@@ -33,8 +33,8 @@ namespace IXVEVO.PrinterHealthMonitor.AppService
     static class AppServiceClient
     {
         /// <summary>
-        /// Holds the most recent connection; each call to FetchUserConsentFromHPSmart replaces it
-        /// with a new one.
+        /// Holds the most recent connection; each call to FetchUserConsentFromHPSmart disposes it
+        /// and replaces it with a new one.
         /// </summary>
         static AppServiceConnection connection = null;
 
@@ -69,6 +69,7 @@ namespace IXVEVO.PrinterHealthMonitor.AppService
                 AppDeployedUuid = ""
             };
 
+            connection?.Dispose();
             connection = new AppServiceConnection();
 
             connection.AppServiceName = PrintHealthMonitorConstants.UCDEAppServiceName;
