@@ -95,12 +95,11 @@ namespace Backend.Tests
             Config("{\"telemetrySendingSetting\":2,\"telemetrySendingFrequency\":14,\"telemetryEnabledPrintersList\":[\"IXVEVO OfficeJet 9010\"],\"taskList\":[{\"name\":\"PSDr Monitor Daily\",\"enabled\":true}]}");
             File.WriteAllText(Path.Combine(home, "upb.json"), "{\"IXVEVO Smart Printing\":{\"JobLocalNW_Device_IPAddress\":\"10.0.0.5\",\"JobCloudPrinterUUID\":\"" + PrinterUuid + "\"}}");
             // An online printer without a UUID is listed before the target printer.
-            var uuidless = Repo.NewTempFolder();
-            Repo.CopyFolder(Repo.PrinterFolder, uuidless);
-            var product = Path.Combine(uuidless, "DevMgmt", "ProductConfigDyn.xml");
-            File.WriteAllText(product, File.ReadAllText(product).Replace("<dd:UUID>" + PrinterUuid + "</dd:UUID>", ""));
-            var uuidlessPrinter = new PrinterServer(uuidless, 0);
-            uuidlessPrinter.Start();
+            var uuidlessPrinter = EditedPrinter.Start(folder =>
+            {
+                var product = Path.Combine(folder, "DevMgmt", "ProductConfigDyn.xml");
+                File.WriteAllText(product, File.ReadAllText(product).Replace("<dd:UUID>" + PrinterUuid + "</dd:UUID>", ""));
+            });
             ((JArray)settings["PrinterAddresses"]).Insert(0, uuidlessPrinter.Address);
 
             try

@@ -38,11 +38,7 @@ namespace Backend.Tests
         /// <summary>Serves a copy of the printer files, changed by edit, while check runs.</summary>
         private static void WithEditedPrinter(Action<string> edit, Action<PrinterInfo> check)
         {
-            var folder = Repo.NewTempFolder();
-            Repo.CopyFolder(Repo.PrinterFolder, folder);
-            edit(folder);
-            var server = new PrinterServer(folder, 0);
-            server.Start();
+            var server = EditedPrinter.Start(edit);
             try
             {
                 check(new PrinterInfo(server.Address));

@@ -37,6 +37,20 @@ namespace Backend.Tests
         }
     }
 
+    static class EditedPrinter
+    {
+        /// <summary>Starts a printer stand-in serving a copy of the printer files, changed by edit.</summary>
+        public static PrinterServer Start(Action<string> edit)
+        {
+            var folder = Repo.NewTempFolder();
+            Repo.CopyFolder(Repo.PrinterFolder, folder);
+            edit(folder);
+            var server = new PrinterServer(folder, 0);
+            server.Start();
+            return server;
+        }
+    }
+
     /// <summary>The printer stand-in serving the shipped printer files, shared by a test class.</summary>
     public sealed class PrinterFixture : IDisposable
     {
