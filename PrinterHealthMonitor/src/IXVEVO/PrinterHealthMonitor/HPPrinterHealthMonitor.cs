@@ -138,8 +138,8 @@ namespace IXVEVO.PrinterHealthMonitor
         {
             get
             {
-                char dirSeprator = System.IO.Path.DirectorySeparatorChar;
-                return string.Format("{0}{1}mPSDrMon_9E8B3DEB-25DC-4143-BA5A-8CDE380CEA25.txt", System.IO.Path.GetTempPath(), dirSeprator);
+                char dirSeparator = System.IO.Path.DirectorySeparatorChar;
+                return string.Format("{0}{1}mPSDrMon_9E8B3DEB-25DC-4143-BA5A-8CDE380CEA25.txt", System.IO.Path.GetTempPath(), dirSeparator);
 
             }
         }
@@ -158,7 +158,7 @@ namespace IXVEVO.PrinterHealthMonitor
         /// <summary>
         /// Writes the diaganostic data to the log file
         /// </summary>
-        private void WriteDiagonasticData()
+        private void WriteDiagnosticData()
         {
             LoggerUtil.LogEntry();
             try
@@ -200,7 +200,7 @@ namespace IXVEVO.PrinterHealthMonitor
         /// </summary>
         /// <param name="printQueueName"></param>
         /// <param name="responses"></param>
-        private void WriteDiagonasticData(string printQueueName, List<PsdrTestResponse> responses)
+        private void WriteDiagnosticData(string printQueueName, List<PsdrTestResponse> responses)
         {
             LoggerUtil.LogEntry();
 
@@ -311,7 +311,7 @@ namespace IXVEVO.PrinterHealthMonitor
             return foundMatch;
         }
 
-        private List<string> GetSelectedQueuesToDiagonase()
+        private List<string> GetSelectedQueuesToDiagnose()
         {
             LoggerUtil.LogEntry();
             List<string> selectedPrintQueueList = null;
@@ -399,7 +399,7 @@ namespace IXVEVO.PrinterHealthMonitor
             LoggerUtil.LogEntry('#');
             try
             {
-                List<string> selectedPrintQueueList = GetSelectedQueuesToDiagonase();
+                List<string> selectedPrintQueueList = GetSelectedQueuesToDiagnose();
                 int testCount = Enum.GetNames(typeof(TestId)).Length;
                 foreach (string printQueueName in selectedPrintQueueList ?? Enumerable.Empty<string>())
                 {
@@ -410,7 +410,7 @@ namespace IXVEVO.PrinterHealthMonitor
                         PsdrTestResponse response = psdr.RunSingleTest(new PsdrTestRequest { PrintQueueName = printQueueName, Id = id });
                         responses.Add(response);
                     }
-                    WriteDiagonasticData(printQueueName, responses);
+                    WriteDiagnosticData(printQueueName, responses);
                 }
             }
             catch (Exception ex)
@@ -418,7 +418,7 @@ namespace IXVEVO.PrinterHealthMonitor
                 DiagnosticsOutputBuffer += "Exception occured in RunAllTests.." + ex.Message;
                 LoggerUtil.LogException(ex);
             }
-            WriteDiagonasticData();
+            WriteDiagnosticData();
 
             LoggerUtil.LogExit('#');
         }
@@ -532,7 +532,7 @@ namespace IXVEVO.PrinterHealthMonitor
         {
             LoggerUtil.LogEntry();
             IPAddress address = IPAddress.None;
-            bool validateIPAdddress = false;
+            bool validateIPAddress = false;
             string[] ipArray;
             IsIpV4Address = false;
 
@@ -544,17 +544,17 @@ namespace IXVEVO.PrinterHealthMonitor
                 //ip address can either IPv4 format or IPv6 format
                 if ((4 == ipArray.Length) || (ipAddress.Contains(":")))
                 {
-                    validateIPAdddress = IPAddress.TryParse(ipAddress, out address);
+                    validateIPAddress = IPAddress.TryParse(ipAddress, out address);
 
-                    if (validateIPAdddress && (4 == ipArray.Length))
+                    if (validateIPAddress && (4 == ipArray.Length))
                     {
                         IsIpV4Address = true;
                         LoggerUtil.LogInfo($"IsIpV4Address={IsIpV4Address}");
                     }
                 }
             }
-            LoggerUtil.LogExit($"result={validateIPAdddress}");
-            return validateIPAdddress;
+            LoggerUtil.LogExit($"result={validateIPAddress}");
+            return validateIPAddress;
         }
         /// <summary>
         /// Gets the targeet printer ip adress and uuid from the Hallasan provider
@@ -690,7 +690,7 @@ namespace IXVEVO.PrinterHealthMonitor
             LoggerUtil.LogExit();
 
         }
-        private void ClenupMonitorTask()
+        private void CleanupMonitorTask()
         {
             try
             {
@@ -744,7 +744,7 @@ namespace IXVEVO.PrinterHealthMonitor
                 psdr.Initialize(optInInfo.OptInChoice, optInInfo.AppDeployedUuid, DefaultTelemetrySendingFrequency, null);
             }
             if (optInInfo.Status == Windows.ApplicationModel.AppService.AppServiceConnectionStatus.AppNotInstalled.ToString())
-                ClenupMonitorTask();
+                CleanupMonitorTask();
             LoggerUtil.LogExit();
         }
         /// <summary>

@@ -1,7 +1,7 @@
 /*
  * File logger shared by the data collection and the printer health monitor. It writes only while
  * the ENABLE_PSDR_LOGGING environment variable (the monitor's
- * PrintHealthMonitorConstants.File_Logging_Envirounment_VarirableName) is set, appending to
+ * PrintHealthMonitorConstants.File_Logging_Environment_VariableName) is set, appending to
  * IXVEVO_PSDr.log in the temp folder.
  */
 using System;

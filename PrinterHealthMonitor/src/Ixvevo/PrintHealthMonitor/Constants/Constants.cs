@@ -40,7 +40,7 @@ namespace Ixvevo.PrintHealthMonitor.Constants
         /// <summary>
         /// Name of the environment variable read to switch file logging on.
         /// </summary>
-        public const string File_Logging_Envirounment_VarirableName = "ENABLE_PSDR_LOGGING";
+        public const string File_Logging_Environment_VariableName = "ENABLE_PSDR_LOGGING";
 
         //Do not change folder hierarachy. Do not change file name.
         public const string TempLogFileName = @"{0}{1}mPSDrMon_9E8B3DEB-25DC-4143-BA5A-8CDE380CEA25.txt";
