@@ -400,7 +400,6 @@ namespace IXVEVO.PrinterHealthMonitor
             try
             {
                 List<string> selectedPrintQueueList = GetSelectedQueuesToDiagnose();
-                int testCount = Enum.GetNames(typeof(TestId)).Length;
                 foreach (string printQueueName in selectedPrintQueueList ?? Enumerable.Empty<string>())
                 {
                     LoggerUtil.LogInfo("PrintQueueName=" + printQueueName);
@@ -790,8 +789,7 @@ namespace IXVEVO.PrinterHealthMonitor
 
             LoggerUtil.LogEntry();
 
-            TaskScheduler.ITaskService STaskScheduler = (TaskScheduler.ITaskService)
-                new TaskScheduler.TaskScheduler();
+            TaskScheduler.ITaskService STaskScheduler = new TaskScheduler.TaskScheduler();
 
             STaskScheduler.Connect(System.Type.Missing, System.Type.Missing,
                     System.Type.Missing, System.Type.Missing);
@@ -880,7 +878,7 @@ namespace IXVEVO.PrinterHealthMonitor
         /// <param name="args"></param>
         static int Main(string[] args)
         {
-            int monitorStatus = 2;
+            int monitorStatus = (int)HPSAMonitorStatusResult.Failed;
             HPSAMonitorStatusResult hPSAMonitorStatusResult = HPSAMonitorStatusResult.Failed;
             try
             {
@@ -895,7 +893,7 @@ namespace IXVEVO.PrinterHealthMonitor
                 if (args.Length >= 3)
                 {
                     LoggerUtil.LogInfo("Invalid args");
-                    return 1;
+                    return (int)HPSAMonitorStatusResult.InvalidArguments;
                 }
 
                 if (args.Length == 2)
@@ -912,13 +910,13 @@ namespace IXVEVO.PrinterHealthMonitor
                         else
                         {
                             LoggerUtil.LogInfo("Invalid args");
-                            return 1;
+                            return (int)HPSAMonitorStatusResult.InvalidArguments;
                         }
                     }
                     else
                     {
                         LoggerUtil.LogInfo("Invalid args");
-                        return 1;
+                        return (int)HPSAMonitorStatusResult.InvalidArguments;
                     }
                 }
 
@@ -1010,8 +1008,7 @@ namespace IXVEVO.PrinterHealthMonitor
                                     {
                                         if (foundvalidCommand)
                                         {
-                                            string optInChoice = _commandArg.ToString();
-                                            string userConsent = optInChoice.Substring(optInChoice.LastIndexOf(':') + 1);
+                                            string userConsent = _commandArg.Substring(_commandArg.LastIndexOf(':') + 1);
 
                                             if (string.IsNullOrEmpty(userConsent))
                                             {
@@ -1069,7 +1066,7 @@ namespace IXVEVO.PrinterHealthMonitor
                             default:
                                 {
                                     LoggerUtil.LogInfo("Invalid command");
-                                    monitorStatus = 1;
+                                    monitorStatus = (int)HPSAMonitorStatusResult.InvalidArguments;
                                     continue;
                                 }
                         }
@@ -1079,7 +1076,7 @@ namespace IXVEVO.PrinterHealthMonitor
                 else
                 {
                     LoggerUtil.LogInfo("arg list too long");
-                    monitorStatus = 1;
+                    monitorStatus = (int)HPSAMonitorStatusResult.InvalidArguments;
                 }
             }
             catch (Exception ex)

@@ -93,9 +93,7 @@ namespace IXVEVO.PrinterHealthMonitor.AppService
                 var message = new ValueSet();
                 message.Add(PrintHealthMonitorConstants.Command, PrintHealthMonitorConstants.CommandParameter);
 
-                AppServiceResponse result = null;
-
-                result = await connection.SendMessageAsync(message);
+                AppServiceResponse result = await connection.SendMessageAsync(message);
 
                 // A missing response or message leaves commandResponse null, which the empty check
                 // below treats as no answer.
@@ -109,7 +107,7 @@ namespace IXVEVO.PrinterHealthMonitor.AppService
                     string[] responses = commandResponse.Split('#');
                     // Only the text "true" in any letter case counts as consent; any other first
                     // part keeps consent off.
-                    response.OptInChoice = (responses?[0]).ToLower().Equals("true") ? true : false;
+                    response.OptInChoice = (responses?[0]).ToLower().Equals("true");
                     // A response with no '#' yields one element, so this index throws; the catch
                     // then sets Status to Failure while OptInChoice may already be set.
                     response.AppDeployedUuid = responses?[1];
