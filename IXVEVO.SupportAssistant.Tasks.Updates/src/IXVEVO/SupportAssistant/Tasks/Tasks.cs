@@ -18,7 +18,7 @@ namespace IXVEVO.SupportAssistant.Tasks.Messages
 
         public static bool RebootRequired { get; set; }
 
-        public static void SetDebulogString(string message) => DebugLog.DebugMessage(message);
+        public static void SetDebugLogString(string message) => DebugLog.DebugMessage(message);
 
         public static Task SetTaskbar(string serialNumber, UpdateSeverity? severity, AlertSource source)
         {

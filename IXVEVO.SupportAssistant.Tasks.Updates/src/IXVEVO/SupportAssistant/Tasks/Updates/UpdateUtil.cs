@@ -568,7 +568,7 @@ namespace IXVEVO.SupportAssistant.Tasks.Updates
         /// <returns></returns>
         internal static async Task<string> LaunchUpdateDetectionAsyncImp(string serialNumber, string mode = "", bool onlyScan = false, string guid = "")
         {
-            if (DebugLog.IsDebug) TaskbarAlertService.SetDebulogString("LaunchUpdateDetectionAsyncImp");
+            if (DebugLog.IsDebug) TaskbarAlertService.SetDebugLogString("LaunchUpdateDetectionAsyncImp");
             if (DebugLog.IsDebug) DebugLog.DebugMessage("LaunchUpdateDetectionAsyncImp");
             // Returns "Error" without launching in S mode or when updates are disabled; the
             // skipped device types below return an empty string instead.
@@ -611,7 +611,7 @@ namespace IXVEVO.SupportAssistant.Tasks.Updates
                 // The version sent to the updater is the client prefix followed by the package's
                 // major.minor.build.revision.
                 version = SharedCommon.Client + version;
-                bool May17 = UserPreferences.CIPOptin || UserPreferences.EnableInstallation;
+                bool isCipOptInOrInstallationEnabled = UserPreferences.CIPOptin || UserPreferences.EnableInstallation;
                 // Seven quoted positional arguments: UI language, serial number, last scan date,
                 // next scan date, version, session ID and the semicolon-joined parameter block; a
                 // mode, if present, is appended unquoted.
@@ -658,11 +658,11 @@ namespace IXVEVO.SupportAssistant.Tasks.Updates
                 int warranty = (int)HPWarrantyHelper.GetWarrantyStatus(LocalHost.HostProductInfo.SerialNumber);
                 bool isSignedIn = (ProfileCommon.IsUserSignedIn || ProfileCommon.KeepSignedIn) ? true : false;
                 // Eleven fields joined by ';' in this order: installation setting, scan day, scan
-                // time, May17 (true when CIP opt-in or installation is enabled), a constant true,
+                // time, whether CIP opt-in or installation is enabled, a constant true,
                 // width, height, left, top, warranty status as an integer and the signed-in flag.
                 string newParameter = string.Format("{0};{1};{2};{3};{4};{5};{6};{7};{8};{9};{10}", UserPreferences.GetInstallationSettingString(),
                     UserPreferences.ScanDayofWeekSetting,
-                    UserPreferences.ScanTimeSetting, May17, true, width, height, left, top, warranty, isSignedIn);
+                    UserPreferences.ScanTimeSetting, isCipOptInOrInstallationEnabled, true, width, height, left, top, warranty, isSignedIn);
 
                 var argsFormat = string.Format(args, UserPreferences.UILanguage, serialNumber, UserPreferences.LastScanDateUTC,
                     UserPreferences.NextScanDateUTC, version, LocalConstants.SessionID, newParameter);
@@ -672,7 +672,7 @@ namespace IXVEVO.SupportAssistant.Tasks.Updates
                 }
 
                 if (DebugLog.IsDebug) DebugLog.DebugMessage("LaunchUpdate args: " + argsFormat);
-                if (DebugLog.IsDebug) TaskbarAlertService.SetDebulogString("LaunchUpdate args: " + argsFormat);
+                if (DebugLog.IsDebug) TaskbarAlertService.SetDebugLogString("LaunchUpdate args: " + argsFormat);
 
                 // The update-process setting counts launches in progress so CloseUpdateExe can
                 // tell whether one is running. When the setting is absent the count starts at 1;
@@ -699,8 +699,8 @@ namespace IXVEVO.SupportAssistant.Tasks.Updates
                 var scanResult = -1;
                 if (SharedCommon.IsInWeeklyScan)
                 {
-                    var task2 = LocalHost.Power.GetCheckSleepStateTask().AsTask();
-                    if (Task.WaitAny(task, task2) == 0)
+                    var sleepStateTask = LocalHost.Power.GetCheckSleepStateTask().AsTask();
+                    if (Task.WaitAny(task, sleepStateTask) == 0)
                     {
                         scanResult = task.Result;
                     }
@@ -728,7 +728,7 @@ namespace IXVEVO.SupportAssistant.Tasks.Updates
                         settings.SetValue(LocalSettingKeys.HPSF_UpdateProcess, currentProcessCount);
                 }
 
-                if (DebugLog.IsDebug) TaskbarAlertService.SetDebulogString("Executing HPUpdate.exe= " + scanResult);
+                if (DebugLog.IsDebug) TaskbarAlertService.SetDebugLogString("Executing HPUpdate.exe= " + scanResult);
                 if (DebugLog.IsDebug) DebugLog.DebugMessage("Executing HPUpdate.exe= " + scanResult);
                 // Exit code 1 is a successful scan that needs a reboot; any other code clears the
                 // flag.
@@ -894,7 +894,7 @@ namespace IXVEVO.SupportAssistant.Tasks.Updates
                     //File exist
                     string content = DataProtection.DecryptSharedContentAsync(await fileStorage.ReadTextAsync());
                     if (DebugLog.IsDebug) DebugLog.DebugMessage("UpdatesLight.json content: " + content);
-                    if (DebugLog.IsDebug) TaskbarAlertService.SetDebulogString("updates.json content: " + content);
+                    if (DebugLog.IsDebug) TaskbarAlertService.SetDebugLogString("updates.json content: " + content);
 
                     var setting = new JsonSerializerSettings()
                     {
@@ -1005,10 +1005,10 @@ namespace IXVEVO.SupportAssistant.Tasks.Updates
             update.PCSerialNumber = PCSerialNumber;
             update.Title = item.Title;
             update.AdditionalInfo = item.Description;
-            DateTime.TryParse(item.DateSaved, out DateTime isDate);
+            DateTime.TryParse(item.DateSaved, out DateTime dateSaved);
             // A date that fails to parse becomes DateTime.MinValue before conversion; the "s"
             // format writes local time without an offset.
-            update.DetectedDate = isDate.ToLocalTime().ToString("s"); //JSON uses ISO 8601, it is without timezone and not local.
+            update.DetectedDate = dateSaved.ToLocalTime().ToString("s"); //JSON uses ISO 8601, it is without timezone and not local.
             update.SoftwareId = item.SoftwareId;
             update.Version = item.Version;
             update.Size = item.Size == null ? "" : item.Size.ToString();
@@ -1028,46 +1028,46 @@ namespace IXVEVO.SupportAssistant.Tasks.Updates
                 list.Sort(SortByDate);
                 list.Reverse();
 
-                var list2 = new List<UpdateItem>();
+                var historyUpdates = new List<UpdateItem>();
                 int index = 0;
                 foreach (var status in list)
                 {
-                    UpdateItem update2 = new UpdateItem();
-                    update2.Title = update.Title;
-                    update2.SerialNumber = update.SerialNumber;
-                    update2.Type = update.Type;
-                    update2.PCSerialNumber = update.PCSerialNumber;
-                    update2.Severity = update.Severity;
-                    update2.AdditionalInfo = update.AdditionalInfo;
-                    update2.DetectedDate = update.DetectedDate;
-                    update2.SoftwareId = update.SoftwareId;
-                    update2.Version = update.Version;
-                    update2.Size = update.Size;
-                    update2.IsPending = update.IsPending;
+                    UpdateItem historyUpdate = new UpdateItem();
+                    historyUpdate.Title = update.Title;
+                    historyUpdate.SerialNumber = update.SerialNumber;
+                    historyUpdate.Type = update.Type;
+                    historyUpdate.PCSerialNumber = update.PCSerialNumber;
+                    historyUpdate.Severity = update.Severity;
+                    historyUpdate.AdditionalInfo = update.AdditionalInfo;
+                    historyUpdate.DetectedDate = update.DetectedDate;
+                    historyUpdate.SoftwareId = update.SoftwareId;
+                    historyUpdate.Version = update.Version;
+                    historyUpdate.Size = update.Size;
+                    historyUpdate.IsPending = update.IsPending;
 
                     UpdateResultCode rc;
                     // A result code that fails to parse, or that matches no case below, leaves
                     // Status at the value a new UpdateItem starts with.
                     Enum.TryParse(status.Result + "", out rc);
-                    DateTime.TryParse(status.ChangeDate, out DateTime isDate2);
-                    update2.StatusChangeDate = isDate2.ToLocalTime().ToString("s");
+                    DateTime.TryParse(status.ChangeDate, out DateTime changeDate);
+                    historyUpdate.StatusChangeDate = changeDate.ToLocalTime().ToString("s");
 
                     switch (rc)
                     {
                         case UpdateResultCode.Postpone1Week:
                         case UpdateResultCode.Postpone1Month:
                         case UpdateResultCode.Postpone1Day:
-                            update2.Status = UpdateStatus.Postponed;
+                            historyUpdate.Status = UpdateStatus.Postponed;
                             break;
                         case UpdateResultCode.PostponeNever:
-                            update2.Status = UpdateStatus.Deleted;
+                            historyUpdate.Status = UpdateStatus.Deleted;
                             break;
                         case UpdateResultCode.SuccessNoReboot:
                         case UpdateResultCode.SuccessReboot:
-                            update2.Status = UpdateStatus.Completed;
+                            historyUpdate.Status = UpdateStatus.Completed;
                             break;
                         case UpdateResultCode.Cancel:
-                            update2.Status = UpdateStatus.Cancelled;
+                            historyUpdate.Status = UpdateStatus.Cancelled;
                             break;
                         case UpdateResultCode.FailDownload:
                         case UpdateResultCode.FailSignatureCode:
@@ -1077,48 +1077,48 @@ namespace IXVEVO.SupportAssistant.Tasks.Updates
                         case UpdateResultCode.FailInvalidSilentCommand:
                         case UpdateResultCode.InvalidPackageWrapper:
                         case UpdateResultCode.ExtractError:
-                            update2.Status = UpdateStatus.Failed;
+                            historyUpdate.Status = UpdateStatus.Failed;
                             break;
                         case UpdateResultCode.StoppedInstall:
                         case UpdateResultCode.Skipped:
-                            update2.Status = UpdateStatus.Skipped;
+                            historyUpdate.Status = UpdateStatus.Skipped;
                             break;
                         case UpdateResultCode.FailUnknownReturnCode:
-                            update2.Status = UpdateStatus.Unknown;
+                            historyUpdate.Status = UpdateStatus.Unknown;
                             break;
                     }
 
                     // Local parsing returns every entry that is NewDetected or pending. For remote
                     // parsing only the newest entry can be added here: a qualifying entry at index
-                    // 1 or later ends the loop, so later entries are not added to list2 either.
-                    // Because all copies share IsPending, a pending remote update keeps only its
-                    // newest entry in list2.
-                    if (update2.Status == UpdateStatus.NewDetected || update2.IsPending)
+                    // 1 or later ends the loop, so later entries are not added to historyUpdates
+                    // either. Because all copies share IsPending, a pending remote update keeps only
+                    // its newest entry in historyUpdates.
+                    if (historyUpdate.Status == UpdateStatus.NewDetected || historyUpdate.IsPending)
                     {
                         if (isRemote)
                         {
                             if (index>0) break;
 
-                            result.Add(update2);
+                            result.Add(historyUpdate);
                         }
                         else
                         {
-                            result.Add(update2);
+                            result.Add(historyUpdate);
                         }
                     }
 
-                    list2.Add(update2);
+                    historyUpdates.Add(historyUpdate);
                     index++;
                 }
 
                 //All updates are newly detected
-                if (!list2.Exists(o => o.Status == UpdateStatus.Deleted || o.Status == UpdateStatus.Failed || o.Status == UpdateStatus.Completed || o.Status == UpdateStatus.Cancelled || o.Status == UpdateStatus.Skipped || o.Status == UpdateStatus.Unknown))
+                if (!historyUpdates.Exists(o => o.Status == UpdateStatus.Deleted || o.Status == UpdateStatus.Failed || o.Status == UpdateStatus.Completed || o.Status == UpdateStatus.Cancelled || o.Status == UpdateStatus.Skipped || o.Status == UpdateStatus.Unknown))
                 {
                     // Runs only when no entry has a final status (Deleted, Failed, Completed,
                     // Cancelled, Skipped or Unknown). Each postponed entry whose change date, stored
                     // in local time, is not later than the local time now goes back to NewDetected
                     // and loses its viewed mark, so it alerts again.
-                    foreach (var up in list2)
+                    foreach (var up in historyUpdates)
                     {
                         if (up.Status == UpdateStatus.Postponed && DateTime.TryParse(up.StatusChangeDate, out DateTime postponeDate))
                         {
@@ -1136,7 +1136,7 @@ namespace IXVEVO.SupportAssistant.Tasks.Updates
 
                 // Remote parsing appends every kept history copy after any entries already added
                 // above.
-                if (isRemote) result.AddRange(list2);
+                if (isRemote) result.AddRange(historyUpdates);
             }
             return result;
         }
@@ -1163,7 +1163,7 @@ namespace IXVEVO.SupportAssistant.Tasks.Updates
                     //File exist
                     string content = DataProtection.DecryptSharedContentAsync(await fileStorage.ReadTextAsync());
                     if (DebugLog.IsDebug) DebugLog.DebugMessage("UpdatesSettings.json content: " + content);
-                    if (DebugLog.IsDebug) TaskbarAlertService.SetDebulogString("UpdatesSettings.json content: " + content);
+                    if (DebugLog.IsDebug) TaskbarAlertService.SetDebugLogString("UpdatesSettings.json content: " + content);
 
                     var setting = new JsonSerializerSettings()
                     {
@@ -1318,9 +1318,9 @@ namespace IXVEVO.SupportAssistant.Tasks.Updates
             }
 #pragma warning restore CA2007 // Consider calling ConfigureAwait on the awaited task
 
-            var str = LocalSettings.GetSetting("ViewedUpdate", "", LocalSettingKeys.HPSF_Path).ToString();
-            var updatedViews = JsonConvert.DeserializeObject<Dictionary<string, List<string>>>(str) ?? new Dictionary<string, List<string>>();
-            if (DebugLog.IsDebug) DebugLog.DebugMessage("ViewedUpdate: " + str);
+            var serializedStr = LocalSettings.GetSetting("ViewedUpdate", "", LocalSettingKeys.HPSF_Path).ToString();
+            var updatedViews = JsonConvert.DeserializeObject<Dictionary<string, List<string>>>(serializedStr) ?? new Dictionary<string, List<string>>();
+            if (DebugLog.IsDebug) DebugLog.DebugMessage("ViewedUpdate: " + serializedStr);
             try
             {
                 for (int i = 0; i < updatedViews.Keys.Count; i++)
@@ -1349,9 +1349,9 @@ namespace IXVEVO.SupportAssistant.Tasks.Updates
                 if (DebugLog.IsDebug) DebugLog.DebugMessage("Exception: " + ex.Message);
             }
 
-            var str2 = JsonConvert.SerializeObject(updatedViews);
-            if (DebugLog.IsDebug) DebugLog.DebugMessage("After refresh local device: " + str2);
-            LocalSettings.SaveSetting("ViewedUpdate", str2, LocalSettingKeys.HPSF_Path);
+            var strUpdatedViews = JsonConvert.SerializeObject(updatedViews);
+            if (DebugLog.IsDebug) DebugLog.DebugMessage("After refresh local device: " + strUpdatedViews);
+            LocalSettings.SaveSetting("ViewedUpdate", strUpdatedViews, LocalSettingKeys.HPSF_Path);
 
             // The IsViewed marks go on this method's own list, which is not stored in the cache.
             foreach (var update in allUpdates)
