@@ -375,12 +375,9 @@ namespace IXVEVO.SupportAssistant.Tasks.Updates
             _cache = new Dictionary<string, List<UpdateItem>>();
             _isSignedIn = ProfileCommon.IsSignedIn;
 
-            var allUpdates = new List<UpdateItem>();
-
-            var localUpdates = await LoadUpdates();
             // allUpdates is the very list LoadUpdates returned, so adding remote updates below
             // grows that same list.
-            allUpdates = localUpdates;
+            var allUpdates = await LoadUpdates();
 
 #pragma warning disable CA2007 // Consider calling ConfigureAwait on the awaited task
             foreach (var update in await ProfileUpdateTask.GetRemoteUpdates(true))
@@ -621,8 +618,7 @@ namespace IXVEVO.SupportAssistant.Tasks.Updates
                 // LocalConstants.SessionID keeps its value.
                 if (string.IsNullOrEmpty(LocalConstants.SessionID))
                 {
-                    Guid g = Guid.NewGuid();
-                    LocalConstants.SessionID = g.ToString();
+                    LocalConstants.SessionID = Guid.NewGuid().ToString();
                 }
 
                 if (DebugLog.IsDebug) DebugLog.DebugMessage("Start get current window size");
@@ -656,7 +652,7 @@ namespace IXVEVO.SupportAssistant.Tasks.Updates
                 }
 
                 int warranty = (int)HPWarrantyHelper.GetWarrantyStatus(LocalHost.HostProductInfo.SerialNumber);
-                bool isSignedIn = (ProfileCommon.IsUserSignedIn || ProfileCommon.KeepSignedIn) ? true : false;
+                bool isSignedIn = ProfileCommon.IsUserSignedIn || ProfileCommon.KeepSignedIn;
                 // Eleven fields joined by ';' in this order: installation setting, scan day, scan
                 // time, whether CIP opt-in or installation is enabled, a constant true,
                 // width, height, left, top, warranty status as an integer and the signed-in flag.
@@ -1299,9 +1295,7 @@ namespace IXVEVO.SupportAssistant.Tasks.Updates
             await DeviceInfoCollection.Instance.RefreshHostDevices();
             _isSignedIn = ProfileCommon.IsSignedIn;
 
-            List<UpdateItem> allUpdates = new List<UpdateItem>();
-
-            allUpdates = await LoadUpdates();
+            List<UpdateItem> allUpdates = await LoadUpdates();
 
             // remote updates
 
@@ -1403,7 +1397,7 @@ namespace IXVEVO.SupportAssistant.Tasks.Updates
                     if (DebugLog.IsDebug) DebugLog.DebugMessage("Remove: " + id);
                     updateViews.Remove(id);
                 }
-                existedUpdateViews[serialNumber] = updateViews.Distinct().ToList(); ;
+                existedUpdateViews[serialNumber] = updateViews.Distinct().ToList();
             }
             else if (isViewed)
             {
